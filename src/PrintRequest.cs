@@ -1,0 +1,9 @@
+namespace SelsaRo
+{
+    public class PrintRequest
+    {
+        public PrintRequest()
+        {
+        }
+    }
+}
