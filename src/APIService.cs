@@ -15,7 +15,6 @@ using System.Threading;
 using System.Collections.Generic;
 using System.Runtime;
 using System.Text.RegularExpressions;
-using Android.App.Admin;
 using Android.Runtime;
 using System.Linq;
 

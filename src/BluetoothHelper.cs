@@ -8,7 +8,6 @@ using Android.Content;
 using Android.OS;
 using Android.Views;
 using Android.Content.PM;
-using Android.Content.Res;
 
 namespace SelsaRo
 {

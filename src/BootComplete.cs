@@ -2,7 +2,6 @@ using Android.App;
 using Android.Content;
 using Android.Widget;
 using Android.Content.PM;
-using Android.Content.Res;
 using Android;
 
 namespace SelsaRo

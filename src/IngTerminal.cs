@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers; 
-using static Android.Icu.Text.CaseMap; 
 
 namespace SelsaRo
 {

@@ -15,11 +15,7 @@ using Android.OS;
 using Android.Hardware.Usb;
 using Android.Bluetooth;
 using AndroidX.AppCompat.App;
-using Android.Media;
 using Java.Util;
-using Java.Interop;
-using Android.Icu.Text;
-using AndroidX.Core.Content;
 
 namespace SelsaRo
 {

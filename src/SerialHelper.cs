@@ -9,8 +9,6 @@ using System.Linq;
 using Android;
 using Android.Hardware.Usb;
 using Hoho.Android.UsbSerial.Driver;
-using Java.Nio;
-using Android.Locations;
 
 namespace SelsaRo
 {

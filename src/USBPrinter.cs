@@ -7,16 +7,9 @@ using Android.Widget;
 using Android.OS;
 using Android.Hardware.Usb;
 using Android;
-using Android.Telephony;
-using Android.Text;
 using Android.Bluetooth;
-using Android.Systems;
-using Android.Icu.Text;
 using System.Collections.Generic;
-using Org.Json;
 using System.Net.Sockets;
-using Android.Net.Wifi;
-using Android.Net;
 
 namespace SelsaRo
 {

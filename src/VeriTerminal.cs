@@ -1,4 +1,3 @@
-using Java.Nio;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +9,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using static Android.Icu.Text.CaseMap;
 
 namespace SelsaRo
 {
