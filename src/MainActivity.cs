@@ -34,6 +34,16 @@ namespace SelsaRo
         /// Test
         /// </summary>
         Button TestButton;
+
+        /// <summary>
+        /// Start
+        /// </summary>
+        Button StartButton;
+
+        /// <summary>
+        /// Select Scale
+        /// </summary>
+        Button SelectScaleButton;
         /// <summary>
         /// Lock Status Image
         /// </summary>
@@ -98,6 +108,12 @@ namespace SelsaRo
 
                     TestButton = (Button)FindViewById(Resource.Id.TestButton);
                     TestButton.Click += TestButton_Click;
+
+                    StartButton = (Button)FindViewById(Resource.Id.StartButton);
+                    StartButton.Click += StartButton_Click;
+
+                    SelectScaleButton = (Button)FindViewById(Resource.Id.SelectScaleButton);
+                    SelectScaleButton.Click += SelectScaleButton_Click;
 
                     TextView versionText = (TextView)FindViewById(Resource.Id.versionText);
                     versionText.Text = versionStr;

@@ -19,6 +19,7 @@ using System.Text.Json;
 
 namespace SelsaRo
 {
+    [Activity(Label = "TestActivity")]
     public class TestActivity : AppCompatActivity
     {
         /// <summary>

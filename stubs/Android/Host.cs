@@ -397,6 +397,8 @@ namespace Android.Host
                 activity.Shown = false;
                 if (activity.Caller != null && activity.RequestCode >= 0)
                 {
+                    Show("result to " + activity.Caller.GetType().Name + ": " + activity.ResultCode + " "
+                        + string.Join(", ", (activity.ResultData?.extras ?? new Dictionary<string, string>()).Select(e => e.Key + "=" + e.Value)));
                     activity.Caller.ActivityResult(activity.RequestCode, activity.ResultCode, activity.ResultData);
                 }
                 if (!wasTop)

@@ -184,7 +184,7 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object
     {
-        readonly Dictionary<string, string> extras = new Dictionary<string, string>();
+        internal readonly Dictionary<string, string> extras = new Dictionary<string, string>();
 
         public Intent()
         {
