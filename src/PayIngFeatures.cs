@@ -26,10 +26,10 @@ namespace SelsaRo
         /// </summary>
         public static void ApplyBuildDefaults()
         {
-            EnableSybeno = true;
-            EnableVerifone = false;
-            EnablePrinters = false;
-            EnableScale = false;
+            EnableSybeno = PayIngFeaturesBuild.Sybeno;
+            EnableVerifone = PayIngFeaturesBuild.Verifone;
+            EnablePrinters = PayIngFeaturesBuild.Printers;
+            EnableScale = PayIngFeaturesBuild.Scale;
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 // Stand-ins for the devices that the app talks to over the network or a cable, each listening on
-// 127.0.0.1 until it is stopped: "ing PORT" (payment terminal, ING protocol). A terminal computes its
-// answer from the request it got.
+// 127.0.0.1 until it is stopped: "ing PORT" (payment terminal, ING protocol), "verifone PORT" (payment
+// terminal, Verifone protocol). A terminal computes its answer from the request it got.
 using System;
 using System.Threading;
 
@@ -11,13 +11,18 @@ namespace Peers
         public static int Main(string[] args)
         {
             IDisposable peer = null;
-            if (args.Length == 2 && args[0] == "ing" && int.TryParse(args[1], out int port))
+            int port = args.Length >= 2 && int.TryParse(args[1], out int number) ? number : -1;
+            if (args.Length == 2 && args[0] == "ing" && port >= 0)
             {
                 peer = new IngPeer(port);
             }
+            else if (args.Length == 2 && args[0] == "verifone" && port >= 0)
+            {
+                peer = new VerifonePeer(port);
+            }
             if (peer == null)
             {
-                Console.Error.WriteLine("usage: Peers ing PORT");
+                Console.Error.WriteLine("usage: Peers ing PORT | verifone PORT");
                 return 2;
             }
             Console.WriteLine(args[0] + " listening on 127.0.0.1:" + args[1]);

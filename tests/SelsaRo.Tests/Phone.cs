@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -41,8 +42,16 @@ namespace SelsaRo.Tests
             {
                 Phone.Launch();
             }
-            Assert.True(WaitFor(() => APIService.IsRunning), "service did not start");
-            Phone.Idle();
+            Listening(8099);
+        }
+
+        /// <summary>
+        /// Waits until the service has started and listens on each port.
+        /// </summary>
+        protected static void Listening(params int[] ports)
+        {
+            Assert.True(WaitFor(() => APIService.IsRunning && ports.All(p => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(l => l.Port == p))),
+                "service did not start");
         }
 
         /// <summary>
@@ -54,7 +63,7 @@ namespace SelsaRo.Tests
             StopService();
             PayIngFeatures.Configure(verifone: verifone, printers: printers, scale: scale);
             Phone.Run(() => Android.App.Application.Context.StartForegroundService(new Android.Content.Intent(Android.App.Application.Context, typeof(APIService))));
-            Assert.True(WaitFor(() => APIService.IsRunning), "service did not start");
+            Listening(new[] { 8099, verifone ? 8089 : 8099, printers ? 8100 : 8099, scale ? 8101 : 8099 });
         }
 
         protected static void StopService()

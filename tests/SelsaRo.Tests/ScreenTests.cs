@@ -113,6 +113,7 @@ namespace SelsaRo.Tests
 
             Phone.Tap("StartButton");
             Assert.True(Showed("== no screen =="));
+            Listening(8099);
             Assert.Equal("Sybeno", Json(Http(8099, "/")).GetProperty("service").GetString());
         }
 
