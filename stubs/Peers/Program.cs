@@ -1,6 +1,7 @@
 // Stand-ins for the devices that the app talks to over the network or a cable, each listening on
 // 127.0.0.1 until it is stopped: "ing PORT" (payment terminal, ING protocol), "verifone PORT" (payment
-// terminal, Verifone protocol). A terminal computes its answer from the request it got.
+// terminal, Verifone protocol), "printer PORT FILE" (appends what it receives to FILE). A terminal
+// computes its answer from the request it got.
 using System;
 using System.Threading;
 
@@ -20,9 +21,13 @@ namespace Peers
             {
                 peer = new VerifonePeer(port);
             }
+            else if (args.Length == 3 && args[0] == "printer" && port >= 0)
+            {
+                peer = new PrinterPeer(port, args[2]);
+            }
             if (peer == null)
             {
-                Console.Error.WriteLine("usage: Peers ing PORT | verifone PORT");
+                Console.Error.WriteLine("usage: Peers ing PORT | verifone PORT | printer PORT FILE");
                 return 2;
             }
             Console.WriteLine(args[0] + " listening on 127.0.0.1:" + args[1]);

@@ -1,0 +1,51 @@
+using System.IO;
+using System.Linq;
+using Android.Host;
+using Peers;
+using Xunit;
+
+namespace SelsaRo.Tests
+{
+    public class PrinterTests : OnPhone
+    {
+        [Fact]
+        public void DiscoverListsPairedAndAttachedPrinters()
+        {
+            StartService(printers: true);
+            Devices.Set(new[] { "bluetooth BT_Printer 00:11:22:33:44:55 127.0.0.1:9", "usb Label_Printer /dev/bus/usb/001/002 1208 514 127.0.0.1:9" });
+
+            string Discover(int which) => string.Join(" ", Json(Http(8100, "/discoverPrinters", "{\"PrintersToDiscover\":" + which + "}")).EnumerateArray()
+                .Select(p => p.GetProperty("printerData").GetString() + "|" + p.GetProperty("connectionDetail").GetProperty("modelName").GetString()));
+
+            Assert.Equal("BT,BT_Printer_00:11:22:33:44:55|ImagingPrinter", Discover(100));
+            Assert.Equal("USB,Label_Printer_/dev/bus/usb/001/002|Label_Printer", Discover(101));
+            Assert.Equal(Discover(100) + " " + Discover(101), Discover(0));
+            Assert.StartsWith("'x' is an invalid start of a value", Http(8100, "/discoverPrinters", "x"));
+        }
+
+        [Fact]
+        public void PrintLabelReachesEachKindOfPrinter()
+        {
+            string Read(string file) => File.Exists(file) ? File.ReadAllText(file) : "";
+            string Print(string printer, int copies) => Http(8100, "/printLabel", "{\"printerData\":\"" + printer + "\",\"labelData\":\"LABEL;\",\"copies\":" + copies + ",\"isLogActive\":false}");
+            string tcp = Path.Combine(DataDir, "tcp.txt"), usb = Path.Combine(DataDir, "usb.txt"), bt = Path.Combine(DataDir, "bt.txt");
+            StartService(printers: true);
+            using PrinterPeer network = new PrinterPeer(9100, tcp), usbPrinter = new PrinterPeer(0, usb), btPrinter = new PrinterPeer(0, bt);
+            Devices.Set(new[] { "bluetooth BT_Printer 00:11:22:33:44:55 127.0.0.1:" + btPrinter.Port, "usb Label /dev/bus/usb/001/002 1208 514 127.0.0.1:" + usbPrinter.Port });
+
+            Assert.Equal("{\"statusCode\":0}", Print("TCP,127.0.0.1", 2));
+            Assert.True(WaitFor(() => Read(tcp) == "LABEL;LABEL;"));
+
+            Assert.Equal("{\"statusCode\":0}", Print("USB,Label_/dev/bus/usb/001/002", 2));
+            Assert.True(Showed("usb permission granted: Label"));
+            Assert.Equal("", Read(usb));
+            Print("USB,Label_/dev/bus/usb/001/002", 2);
+            Assert.True(WaitFor(() => Read(usb) == "LABEL;LABEL;"));
+
+            Assert.Equal("{\"statusCode\":0}", Print("BT,BT_Printer_00:11:22:33:44:55", 2));
+            Assert.True(WaitFor(() => Read(bt) == "LABEL;\nLABEL;\n"));
+
+            Assert.Equal("{\"statusCode\":-1}", Print("LPT,1", 1));
+        }
+    }
+}
