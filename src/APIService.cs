@@ -940,7 +940,7 @@ StartCommandFlags flags, int startId)
                     }
 
                     string strWeight = Encoding.ASCII.GetString(weightData.ToArray());
-                    strWeight = strWeight.Replace("S11", "");
+                    strWeight = strWeight.Replace("S11", "").Replace(",", "");
 
                     double iWeight = Convert.ToDouble(strWeight);
                     currentWeight = iWeight / 1000;

@@ -1,7 +1,7 @@
 // Stand-ins for the devices that the app talks to over the network or a cable, each listening on
 // 127.0.0.1 until it is stopped: "ing PORT" (payment terminal, ING protocol), "verifone PORT" (payment
-// terminal, Verifone protocol), "printer PORT FILE" (appends what it receives to FILE). A terminal
-// computes its answer from the request it got.
+// terminal, Verifone protocol), "printer PORT FILE" (appends what it receives to FILE), "scale PORT
+// WEIGHT" (streams the weight). A terminal computes its answer from the request it got.
 using System;
 using System.Threading;
 
@@ -25,9 +25,14 @@ namespace Peers
             {
                 peer = new PrinterPeer(port, args[2]);
             }
+            else if (args.Length == 3 && args[0] == "scale" && port >= 0
+                && decimal.TryParse(args[2], System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal weight))
+            {
+                peer = new ScalePeer(port, weight);
+            }
             if (peer == null)
             {
-                Console.Error.WriteLine("usage: Peers ing PORT | verifone PORT | printer PORT FILE");
+                Console.Error.WriteLine("usage: Peers ing PORT | verifone PORT | printer PORT FILE | scale PORT WEIGHT");
                 return 2;
             }
             Console.WriteLine(args[0] + " listening on 127.0.0.1:" + args[1]);
