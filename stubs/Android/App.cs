@@ -94,33 +94,26 @@ namespace Android.App
 
     public sealed class PendingIntent : Java.Lang.Object
     {
-        PendingIntent(Intent intent)
-        {
-            Intent = intent;
-        }
-
-        internal Intent Intent { get; }
-
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
         {
-            return Create(intent, flags);
+            return Create(flags);
         }
 
         public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
         {
-            return Create(intent, flags);
+            return Create(flags);
         }
 
         /// <summary>
         /// From API 31 a pending intent must say whether it is mutable, or Android refuses it.
         /// </summary>
-        static PendingIntent Create(Intent intent, PendingIntentFlags flags)
+        static PendingIntent Create(PendingIntentFlags flags)
         {
             if ((int)Build.VERSION.SdkInt >= 31 && (flags & (PendingIntentFlags.Mutable | PendingIntentFlags.Immutable)) == 0)
             {
                 throw new ArgumentException("Targeting S+ requires FLAG_IMMUTABLE or FLAG_MUTABLE when creating a PendingIntent.");
             }
-            return new PendingIntent(intent);
+            return new PendingIntent();
         }
     }
 

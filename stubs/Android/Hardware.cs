@@ -349,15 +349,12 @@ namespace Hoho.Android.UsbSerial.Driver
     public enum StopBits
     {
         One = 1,
-        Two = 2,
-        OnePointFive = 3,
     }
 
     public enum Parity
     {
         None = 0,
         Odd = 1,
-        Even = 2,
     }
 
     public interface IUsbSerialDriver

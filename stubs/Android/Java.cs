@@ -13,11 +13,6 @@ namespace Java.Lang
     {
         public void Dispose()
         {
-            Dispose(true);
-        }
-
-        protected virtual void Dispose(bool disposing)
-        {
         }
     }
 

@@ -40,10 +40,7 @@ namespace Android.OS
 {
     public enum BuildVersionCodes
     {
-        M = 23,
         O = 26,
-        S = 31,
-        Tiramisu = 33,
         UpsideDownCake = 34,
     }
 

@@ -187,15 +187,12 @@ namespace Android.Widget
     {
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(View view, int position)
+            public ItemClickEventArgs(View view)
             {
                 View = view;
-                Position = position;
             }
 
             public View View { get; }
-
-            public int Position { get; }
         }
     }
 
@@ -233,7 +230,7 @@ namespace Android.Widget
             {
                 return false;
             }
-            ItemClick?.Invoke(this, new ItemClickEventArgs(Children[position], position));
+            ItemClick?.Invoke(this, new ItemClickEventArgs(Children[position]));
             return true;
         }
     }

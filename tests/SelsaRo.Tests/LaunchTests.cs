@@ -21,6 +21,15 @@ namespace SelsaRo.Tests
         }
 
         [Fact]
+        public void BeforeApi31NoPermissionIsAskedFor()
+        {
+            Launch(sdk: 30);
+
+            Assert.DoesNotContain(Phone.Lines, l => l.StartsWith("permission"));
+            Assert.Contains("notification: Pay-Ing Service / Running: Sybeno:8099", Phone.Lines);
+        }
+
+        [Fact]
         public void BootStartsTheServiceWithoutAScreen()
         {
             Launch(boot: true);

@@ -31,9 +31,10 @@ namespace SelsaRo.Tests
         /// <summary>
         /// Taps the app's icon (or boots the phone) and waits until the service answers.
         /// </summary>
-        protected void Launch(bool boot = false)
+        protected void Launch(bool boot = false, int sdk = 34)
         {
             Install();
+            Android.OS.Build.VERSION.SdkInt = (Android.OS.BuildVersionCodes)sdk;
             if (boot)
             {
                 Phone.Boot();
