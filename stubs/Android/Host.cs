@@ -578,7 +578,7 @@ namespace Android.Host
                     view = new TextView();
                     break;
                 case "ImageView":
-                    view = new ImageView { Image = Reference((string)element.Attribute(A + "src"), "drawable") };
+                    view = new ImageView();
                     break;
                 default:
                     view = new ViewGroup();
@@ -602,16 +602,6 @@ namespace Android.Host
             }
             view.Children.AddRange(element.Elements().Select(e => Inflate(e, owner)));
             return view;
-        }
-
-        static string Reference(string value, string type)
-        {
-            if (value == null)
-            {
-                return null;
-            }
-            string name = value.Substring(value.IndexOf('/') + 1);
-            return Drawable(resourceNames.First(r => r.Value == (type, name)).Key);
         }
         #endregion
     }
