@@ -608,7 +608,7 @@ StartCommandFlags flags, int startId)
                         {
                             ConnectedPrinter foundPrinter = new ConnectedPrinter();
                             foundPrinter.connectionType = ConnectionType.TCP;
-                            foundPrinter.printerData = printerIP;
+                            foundPrinter.printerData = "TCP," + printerIP;
                             foundPrinter.connectionDetail.printerIP = printerIP;
                             foundPrinter.connectionDetail.vendorID = 0;
                             foundPrinter.connectionDetail.productID = 0;
