@@ -131,6 +131,8 @@ StartCommandFlags flags, int startId)
         public void StopService()
         {
             isRunning = false;
+            ScaleThreadRunning = false;
+            ScaleWatchdogTimer.Stop();
             ClosePortListener(ref SybenoServerSocket, ref SybenoServerThread);
             ClosePortListener(ref PrintersServerSocket, ref PrintersServerThread);
             ClosePortListener(ref ScaleServerSocket, ref ScaleServerThread);

@@ -26,13 +26,12 @@ namespace SelsaRo.Tests
         }
 
         /// <summary>
-        /// Starts the service with the scale on, as a new process of the app meets a scale: no scale
-        /// thread yet and no protocol known.
+        /// Starts the service with the scale on, as a new process of the app meets a scale: no
+        /// protocol known.
         /// </summary>
         void StartScaleService()
         {
             typeof(APIService).GetField("scaleType", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
-            APIService.ScaleThreadRunning = false;
             StartService(scale: true);
         }
 
@@ -47,6 +46,15 @@ namespace SelsaRo.Tests
             Devices.Set(new[] { "usb Scale-1 /dev/bus/usb/001/005 1659 8963 127.0.0.1:" + scale.Port });
             Assert.Equal("{\"status\":-1,\"statusMessage\":\"scale not connected\"}", Http(8101, "/readScale"));
             Assert.True(Weighs("1.235"), weight);
+
+            Phone.Tap("StartButton");
+            using ScalePeer other = new ScalePeer(0, 0.75m);
+            Devices.Set(new[] { "usb Scale-1 /dev/bus/usb/001/005 1659 8963 127.0.0.1:" + other.Port });
+            // A person's second tap comes a moment later: by then the stopped service's threads have seen it stop.
+            Thread.Sleep(1000);
+            Phone.Tap("StartButton");
+            Listening(8101);
+            Assert.True(Weighs("0.750"), weight);
         }
 
         /// <summary>
