@@ -333,7 +333,11 @@ StartCommandFlags flags, int startId)
                             else
                             {
                                 buffer1 = new byte[ContentLength];
-                                ClientSocket.Receive(buffer1, ContentLength, SocketFlags.None);
+                                int Received = 0;
+                                while ((Received < ContentLength) && ClientSocket.IsConnected())
+                                {
+                                    Received += ClientSocket.Receive(buffer1, Received, ContentLength - Received, SocketFlags.None);
+                                }
                                 Request = Encoding.ASCII.GetString(buffer1);
 
                                 if (Request.Length > 0)
@@ -460,7 +464,11 @@ StartCommandFlags flags, int startId)
                         else
                         {
                             buffer1 = new byte[ContentLength];
-                            ClientSocket.Receive(buffer1, ContentLength, SocketFlags.None);
+                            int Received = 0;
+                            while ((Received < ContentLength) && ClientSocket.IsConnected())
+                            {
+                                Received += ClientSocket.Receive(buffer1, Received, ContentLength - Received, SocketFlags.None);
+                            }
                             Request = Encoding.ASCII.GetString(buffer1);
 
                             if (Request.Length > 0)

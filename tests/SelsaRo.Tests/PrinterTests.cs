@@ -47,5 +47,16 @@ namespace SelsaRo.Tests
 
             Assert.Equal("{\"statusCode\":-1}", Print("LPT,1", 1));
         }
+
+        [Fact]
+        public void ALabelLargerThanOneSegmentReachesThePrinterWhole()
+        {
+            string tcp = Path.Combine(DataDir, "tcp.txt"), label = "^XA" + new string('F', 300000) + "^XZ";
+            StartService(printers: true);
+            using PrinterPeer network = new PrinterPeer(9100, tcp);
+
+            Assert.Equal("{\"statusCode\":0}", Http(8100, "/printLabel", "{\"printerData\":\"TCP,127.0.0.1\",\"labelData\":\"" + label + "\",\"isLogActive\":false}"));
+            Assert.True(WaitFor(() => File.Exists(tcp) && File.ReadAllText(tcp) == label));
+        }
     }
 }
