@@ -1,7 +1,7 @@
 // The start: does the phone's part for the app. It loads the app onto the stand-in Android host,
 // launches its main screen (or, with --boot, tells it the phone has booted), prints what the phone
 // shows, and reads typed commands: tap ID, type ID TEXT ("\n" in TEXT starts a new line), pick N,
-// back, home, menu, quit.
+// back, home, menu, launch (the app's icon), quit.
 using System;
 using System.Reflection;
 using System.Threading;
@@ -71,10 +71,13 @@ while ((command = Console.ReadLine()) != null)
         case "menu":
             Phone.Menu();
             break;
+        case "launch":
+            Phone.Launch();
+            break;
         case "quit":
             return 0;
         default:
-            Console.WriteLine("commands: tap ID, type ID TEXT, pick N, back, home, menu, quit");
+            Console.WriteLine("commands: tap ID, type ID TEXT, pick N, back, home, menu, launch, quit");
             break;
     }
 }

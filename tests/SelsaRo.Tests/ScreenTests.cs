@@ -18,6 +18,10 @@ namespace SelsaRo.Tests
 
             Assert.True(Showed("== no screen =="));
             Assert.Equal("Sybeno", Json(Http(8099, "/")).GetProperty("service").GetString());
+
+            Phone.Launch();
+            Assert.True(WaitFor(() => Phone.Lines.Count(l => l == "== MainActivity (Pay-Ing) ==") == 2));
+            Assert.Equal("Sybeno", Json(Http(8099, "/")).GetProperty("service").GetString());
         }
 
         [Fact]
