@@ -332,12 +332,7 @@ StartCommandFlags flags, int startId)
                             }
                             else
                             {
-                                buffer1 = new byte[ContentLength];
-                                int Received = 0;
-                                while ((Received < ContentLength) && ClientSocket.IsConnected())
-                                {
-                                    Received += ClientSocket.Receive(buffer1, Received, ContentLength - Received, SocketFlags.None);
-                                }
+                                buffer1 = ReadRestBody(ClientSocket, ContentLength);
                                 Request = Encoding.ASCII.GetString(buffer1);
 
                                 if (Request.Length > 0)
@@ -463,12 +458,7 @@ StartCommandFlags flags, int startId)
                         }
                         else
                         {
-                            buffer1 = new byte[ContentLength];
-                            int Received = 0;
-                            while ((Received < ContentLength) && ClientSocket.IsConnected())
-                            {
-                                Received += ClientSocket.Receive(buffer1, Received, ContentLength - Received, SocketFlags.None);
-                            }
+                            buffer1 = ReadRestBody(ClientSocket, ContentLength);
                             Request = Encoding.ASCII.GetString(buffer1);
 
                             if (Request.Length > 0)
@@ -533,6 +523,21 @@ StartCommandFlags flags, int startId)
                     }
             }
             return Sample1.ToArray();
+        }
+
+        /// <summary>
+        /// Reads the request body until ContentLength bytes are in, since one Receive returns only
+        /// what has arrived so far.
+        /// </summary>
+        byte[] ReadRestBody(Socket ClientSocket, int ContentLength)
+        {
+            byte[] Body = new byte[ContentLength];
+            int Received = 0;
+            while ((Received < ContentLength) && ClientSocket.IsConnected())
+            {
+                Received += ClientSocket.Receive(Body, Received, ContentLength - Received, SocketFlags.None);
+            }
+            return Body;
         }
 
         void SendRestData(Socket ClientSocket, string responseData)
