@@ -133,10 +133,13 @@ namespace SelsaRo
 
                 try
                 {
-                    // Stops a pending delayed close so it cannot close the socket this print is
-                    // about to reuse.
+                    // Stops a pending delayed close and waits for it, so it cannot close the socket
+                    // this print is about to reuse.
                     if (closeThread.IsAlive)
-                        closeThread.Abort();
+                    {
+                        closeThread.Interrupt();
+                        closeThread.Join();
+                    }
                 }
                 catch (Exception)
                 {
@@ -157,8 +160,9 @@ namespace SelsaRo
                         }
                     }
 
-                    // The delayed close sets the socket to null, which forces a reconnect here.
-                    if (_socket == null)
+                    // The delayed close sets the socket to null, and a failed connect leaves it
+                    // unconnected; either forces a reconnect here.
+                    if ((_socket == null) || !_socket.IsConnected)
                     {
                         createConnection = true;
                     }
@@ -188,8 +192,10 @@ namespace SelsaRo
                     if (btDevice == null)
                     {
                         DisplayToast("No Device Found");
+                        return false;
                     }
 
+                    _socket?.Close();
                     _socket = btDevice.CreateRfcommSocketToServiceRecord(Java.Util.UUID.FromString(UU_ID));
                     _socket.Connect();
                 }
@@ -219,11 +225,11 @@ namespace SelsaRo
                 // repeated prints reuse the link.
                 closeThread = new Thread(() =>
                 {
-                    for (int cnt = 0; cnt < 1000; cnt++)
-                        Thread.Sleep(10);
-
                     try
                     {
+                        for (int cnt = 0; cnt < 1000; cnt++)
+                            Thread.Sleep(10);
+
                         _socket.Close();
                         _socket = null;
                     }

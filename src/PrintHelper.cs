@@ -6,8 +6,8 @@ namespace SelsaRo
     public class PrintHelper
     {
         /// <summary>
-        /// With several copies the Bluetooth result is that of the last copy; TCP and USB always
-        /// report true.
+        /// With several copies the TCP and Bluetooth result is that of the last copy; USB always
+        /// reports true.
         /// </summary>
         public static bool PrintReceipt(string printerType,string printerData, Byte[] data, int copies = 1)
         {
@@ -18,8 +18,7 @@ namespace SelsaRo
                 // An unknown printer type prints nothing and returns false.
                 if (printerType == ConnectionType.TCP)
                 {
-                    SendToNetworkPrinter(printerData, data);
-                    printStatus = true;
+                    printStatus = SendToNetworkPrinter(printerData, data);
                 }
                 else if (printerType == ConnectionType.USB)
                 {
@@ -35,21 +34,21 @@ namespace SelsaRo
             return printStatus;
         }
 
-        static void SendToNetworkPrinter(string ipAddress, Byte[] data)
+        static bool SendToNetworkPrinter(string ipAddress, Byte[] data)
         {
             try
             {
-                var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                using var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 client.SendTimeout = 1500;
-                // Port 9100 is the usual raw printing port; errors are swallowed, so a failed send
-                // is not reported.
+                // Port 9100 is the usual raw printing port; a failed connect or send gives false.
                 client.Connect(ipAddress, 9100);
                 client.SendBufferSize = data.Length;
 				client.Send(data);
 				client.Shutdown(SocketShutdown.Both);
 				client.Close();
+				return true;
 			}
-            catch (Exception) { }
+            catch (Exception) { return false; }
         }
     }
 }

@@ -136,21 +136,27 @@ namespace SelsaRo
                                     }
                                     byte[] dataToSend = new byte[dataSize];
                                     int bytesTransfered = connection.BulkTransfer(usbEndpoint, printData, sentBit, dataSize, 3000);
-                                    // A zero or failed transfer does not advance the offset, so
-                                    // the loop retries the same chunk.
+                                    // A zero or failed transfer ends the print; retrying the same
+                                    // chunk could go on for ever.
                                     if (bytesTransfered > 0)
                                     {
                                         sentBit += bytesTransfered;
                                     }
+                                    else
+                                    {
+                                        break;
+                                    }
                                 }
                             }
                         }
+                        connection.ReleaseInterface(usbInterface);
                     }
                     catch (Exception ex)
                     {
                         DisplayToast("2: " + ex.Message);
                     }
                 }
+                connection?.Close();
 
             }
             catch (Exception ex)

@@ -277,6 +277,11 @@ namespace Android.Hardware.Usb
             return true;
         }
 
+        public bool ReleaseInterface(UsbInterface usbInterface)
+        {
+            return true;
+        }
+
         /// <summary>
         /// Gives the bytes moved, or -1 when the transfer fails, as Android does.
         /// </summary>

@@ -30,8 +30,10 @@ namespace SelsaRo.Tests
             string Print(string printer, int copies) => Http(8100, "/printLabel", "{\"printerData\":\"" + printer + "\",\"labelData\":\"LABEL;\",\"copies\":" + copies + ",\"isLogActive\":false}");
             string tcp = Path.Combine(DataDir, "tcp.txt"), usb = Path.Combine(DataDir, "usb.txt"), bt = Path.Combine(DataDir, "bt.txt");
             StartService(printers: true);
+            Assert.Equal("{\"statusCode\":-1}", Print("TCP,127.0.0.1", 1));
             using PrinterPeer network = new PrinterPeer(9100, tcp), usbPrinter = new PrinterPeer(0, usb), btPrinter = new PrinterPeer(0, bt);
-            Devices.Set(new[] { "bluetooth BT_Printer 00:11:22:33:44:55 127.0.0.1:" + btPrinter.Port, "usb Label /dev/bus/usb/001/002 1208 514 127.0.0.1:" + usbPrinter.Port });
+            Devices.Set(new[] { "bluetooth BT_Printer 00:11:22:33:44:55 127.0.0.1:" + btPrinter.Port, "usb Label /dev/bus/usb/001/002 1208 514 127.0.0.1:" + usbPrinter.Port,
+                "usb Dead /dev/bus/usb/001/004 1208 515 127.0.0.1:9" });
 
             Assert.Equal("{\"statusCode\":0}", Print("TCP,127.0.0.1", 2));
             Assert.True(WaitFor(() => Read(tcp) == "LABEL;LABEL;"));
@@ -41,11 +43,30 @@ namespace SelsaRo.Tests
             Assert.Equal("", Read(usb));
             Print("USB,Label_/dev/bus/usb/001/002", 2);
             Assert.True(WaitFor(() => Read(usb) == "LABEL;LABEL;"));
+            // A printer that takes nothing ends its print, and the port serves the next one.
+            Print("USB,Dead_/dev/bus/usb/001/004", 1);
+            Assert.True(Showed("usb permission granted: Dead"));
+            Print("USB,Dead_/dev/bus/usb/001/004", 1);
 
             Assert.Equal("{\"statusCode\":0}", Print("BT,BT_Printer_00:11:22:33:44:55", 2));
             Assert.True(WaitFor(() => Read(bt) == "LABEL;\nLABEL;\n"));
 
             Assert.Equal("{\"statusCode\":-1}", Print("LPT,1", 1));
+        }
+
+        [Fact]
+        public void ABluetoothPrinterThatWasOffIsReachedOnceItIsOn()
+        {
+            string bt = Path.Combine(DataDir, "bt.txt");
+            string Print() => Http(8100, "/printLabel", "{\"printerData\":\"BT,BT_Other_66:77:88:99:AA:BB\",\"labelData\":\"LABEL;\",\"isLogActive\":false}");
+            StartService(printers: true);
+            Devices.Set(new[] { "bluetooth BT_Other 66:77:88:99:AA:BB 127.0.0.1:9" });
+            Assert.Equal("{\"statusCode\":-1}", Print());
+
+            using PrinterPeer printer = new PrinterPeer(0, bt);
+            Devices.Set(new[] { "bluetooth BT_Other 66:77:88:99:AA:BB 127.0.0.1:" + printer.Port });
+            Assert.Equal("{\"statusCode\":0}", Print());
+            Assert.True(WaitFor(() => File.Exists(bt) && File.ReadAllText(bt) == "LABEL;\n"));
         }
 
         [Fact]
