@@ -24,9 +24,8 @@ namespace SelsaRo
                 httpWebRequest.ReadWriteTimeout = 300000;
                 httpWebRequest.Accept = "application/json";
                 httpWebRequest.ContentType = "application/json";
-                // This counts UTF-16 chars, not bytes, so non-ASCII data makes the count differ
-                // from what the writer sends.
-                httpWebRequest.ContentLength = data.Length;
+                // The writer sends UTF-8, so the length is its byte count.
+                httpWebRequest.ContentLength = System.Text.Encoding.UTF8.GetByteCount(data);
 
                 // GET carries no body, and asking for its request stream would throw.
                 if (Method != "GET") // if not GET, send data

@@ -126,9 +126,7 @@ namespace SelsaRo
             {
                 if (input.Length == i || input[i] == separator)
                 {
-                    // The non-short-circuit OR means ignoreEmptyEntries true keeps empty entries;
-                    // false drops them.
-                    if (i - start > 0 | ignoreEmptyEntries)
+                    if (i - start > 0 || !ignoreEmptyEntries)
                     {
                         byte[] entry = new byte[i - start];
                         Array.Copy(input, start, entry, 0, i - start);

@@ -39,29 +39,38 @@ namespace SelsaRo
         {
             isLogActive = request.isLogActive;
             paymentWaitSeconds = request.paymentWaitSeconds;
+            // Nothing of an earlier exchange on this instance counts for this one.
+            responseStream.Clear();
+            timeOutCounter = 0;
+            heartbeatReceived = false;
             Response response = new Response();
-            int port = Convert.ToInt32(request.terminalPort.ToString());
-            bool isTermConnected = Connect(request.terminalIP, port);
-            if (isTermConnected)
+            try
             {
-                ExecuteRequest(request);
-                if (responseStream.Count > 0)
+                int port = Convert.ToInt32(request.terminalPort.ToString());
+                bool isTermConnected = Connect(request.terminalIP, port);
+                if (isTermConnected)
                 {
-                    response = PrepareResponse();
+                    ExecuteRequest(request);
+                    if (responseStream.Count > 0)
+                    {
+                        response = PrepareResponse();
+                    }
+                    else
+                    {
+                        response.status = 994;
+                        response.statusMessage = "No response from terminal";
+                    }
                 }
                 else
                 {
-                    response.status = 994;
-                    response.statusMessage = "No response from terminal";
+                    response.status = 993;
+                    response.statusMessage = "Terminal connection failed";
                 }
             }
-            else
+            finally
             {
-                response.status = 993;
-                response.statusMessage = "Terminal connection failed";
+                Disconnect();
             }
-
-            Disconnect();
             return response;
         }
 
@@ -99,10 +108,12 @@ namespace SelsaRo
             try
             {
                 terminalSocket.Disconnect(false);
+                terminalSocket.Close();
                 terminalSocket = null;
             }
             catch (Exception)
             {
+                terminalSocket?.Close();
                 terminalSocket = null;
                 //nothing to do
             }
@@ -165,8 +176,9 @@ namespace SelsaRo
                 //sending receipt ack to terminal to continue transaction
                 terminalSocket.Send(printAck);
                 // Reuses the reader task still looping from the first read, since it only exits
-                // once readResponse goes false.
+                // once readResponse goes false; the timer ends the wait if no answer comes.
                 readResponse = true;
+                responseProcessTimer.Start();
                 while (readResponse)
                 {
                     Thread.Sleep(100);
@@ -185,8 +197,8 @@ namespace SelsaRo
         {
             byte[] respData = new byte[1];
             responseProcessTimer.Interval = 1000;
-            // Adds the handler again on every call, and timeOutCounter is never reset, so repeated
-            // requests share the timeout count.
+            // The handler is attached once, however often this runs on one instance.
+            responseProcessTimer.Elapsed -= ResponseProcessTimer_Elapsed;
             responseProcessTimer.Elapsed += ResponseProcessTimer_Elapsed;
             responseProcessTimer.Start();
             while (readResponse)
@@ -216,6 +228,11 @@ namespace SelsaRo
                         }
                         // Restarting after each byte turns the timer into an idle timer for data.
                         responseProcessTimer.Start();
+                    }
+                    else
+                    {
+                        // The terminal closed the connection, so nothing more can come.
+                        readResponse = false;
                     }
                 }
                 catch (Exception ex)
@@ -264,12 +281,12 @@ namespace SelsaRo
             string initialReceiptResp = Encoding.ASCII.GetString(responseStream.GetRange(0, 2).ToArray());
             responseStream.RemoveRange(0, 2);
             response.status = Convert.ToInt32(initialReceiptResp);
-            // Throws if the status code is not a key in ResponseCodes.
-            response.statusMessage = Codes.ResponseCodes[initialReceiptResp];
+            // A status code that ResponseCodes lacks has no message.
+            response.statusMessage = Codes.ResponseCodes.GetValueOrDefault(initialReceiptResp);
             byte[] slice = responseStream.GetRange(0, 1).ToArray();
             responseStream.RemoveRange(0, 1);
 
-            byte[][] parts = Converters.Split(responseStream.ToArray(), separator[0], false);
+            byte[][] parts = Converters.Split(responseStream.ToArray(), separator[0], true);
             List<string> respTags = new List<string>();
             for (int i = 0; i < parts.Length; i++)
             {

@@ -267,6 +267,11 @@ namespace SelsaRo
 
                 DisplayToast(response);
                 }
+                catch (Exception ex)
+                {
+                    // A tag line without a comma or a port that is not a number ends here.
+                    DisplayToast(ex.Message);
+                }
                 finally
                 {
                     // Cleared in finally so a failed parse or request still frees the next sale.

@@ -31,38 +31,45 @@ namespace SelsaRo
         {
             isLogActive = request.isLogActive;
             paymentWaitSeconds = request.paymentWaitSeconds;
+            // The wait of an earlier request on this instance does not count for this one.
+            timeOutCounter = 0;
             Response response = new Response();
-            int port = Convert.ToInt32(request.terminalPort.ToString());
-            bool isTermConnected = Connect(request.terminalIP, port);
-            if (isTermConnected)
+            try
             {
-                string respData = ExecuteRequest(request);
-                if (respData.Contains("message"))
+                int port = Convert.ToInt32(request.terminalPort.ToString());
+                bool isTermConnected = Connect(request.terminalIP, port);
+                if (isTermConnected)
                 {
-                    JsonNode respJson = JsonNode.Parse(respData);
-                    if (respJson["message"].ToString().ToLower() == "msg")
+                    string respData = ExecuteRequest(request);
+                    if (respData.Contains("message"))
                     {
-                        // Assumes the path data.data.host exists; a missing node throws a
-                        // NullReferenceException.
-                        var responseCode = respJson["data"]["data"]["host"]["responseCode"].ToString();
-                        response.status = Convert.ToInt32(responseCode);
-                        response.statusMessage = respJson["data"]["data"]["host"]["responseText"].ToString();
-                        response.data = respJson["data"];
+                        JsonNode respJson = JsonNode.Parse(respData);
+                        if (respJson["message"].ToString().ToLower() == "msg")
+                        {
+                            // Assumes the path data.data.host exists; a missing node throws a
+                            // NullReferenceException, after which the connection is still closed.
+                            var responseCode = respJson["data"]["data"]["host"]["responseCode"].ToString();
+                            response.status = Convert.ToInt32(responseCode);
+                            response.statusMessage = respJson["data"]["data"]["host"]["responseText"].ToString();
+                            response.data = respJson["data"];
+                        }
+                    }
+                    else
+                    {
+                        response.status = 994;
+                        response.statusMessage = "No response from terminal";
                     }
                 }
                 else
                 {
-                    response.status = 994;
-                    response.statusMessage = "No response from terminal";
+                    response.status = 993;
+                    response.statusMessage = "Terminal connection failed";
                 }
             }
-            else
+            finally
             {
-                response.status = 993;
-                response.statusMessage = "Terminal connection failed";
+                Disconnect();
             }
-
-            Disconnect();
             return response;
         }
 
@@ -98,10 +105,12 @@ namespace SelsaRo
             try
             {
                 terminalSocket.Disconnect(false);
+                terminalSocket.Close();
                 terminalSocket = null;
             }
             catch (Exception)
             {
+                terminalSocket?.Close();
                 terminalSocket = null;
                 //nothing to do
             }
@@ -256,25 +265,29 @@ namespace SelsaRo
         private string ReadResponse()
         {
             responseProcessTimer.Interval = 1000;
+            // The handler is attached once, however often this runs on one instance.
+            responseProcessTimer.Elapsed -= ResponseProcessTimer_Elapsed;
             responseProcessTimer.Elapsed += ResponseProcessTimer_Elapsed;
             responseProcessTimer.Start();
             string response = "";
             List<byte> responseStream = new List<byte>();
+            // A read that outlives its request keeps to that request's socket.
+            Socket socket = terminalSocket;
             try
             {
                 byte[] respData = new byte[1];
-                int receivedByte = terminalSocket.Receive(respData, 1, 0);
-                // Receive returning 0 on a closed socket leaves the byte unchanged, so this loop
-                // can spin; the timer only clears the flag and does not break out.
-                while (respData[0] != 0x02)
+                int receivedByte = socket.Receive(respData, 1, 0);
+                // Receive returning 0 means the terminal closed the connection, which ends the
+                // read; the timer only clears the flag and does not break out.
+                while ((respData[0] != 0x02) && (receivedByte > 0))
                 {
-                    receivedByte = terminalSocket.Receive(respData, 1, 0);
+                    receivedByte = socket.Receive(respData, 1, 0);
                 }
                 //get bytes until ETX
 
-                while (respData[0] != 0x03)
+                while ((respData[0] != 0x03) && (receivedByte > 0))
                 {
-                    receivedByte = terminalSocket.Receive(respData, 1, 0);
+                    receivedByte = socket.Receive(respData, 1, 0);
                     if (receivedByte > 0 && respData[0] != 0x03)
                     {
                         responseStream.Add(respData[0]);
@@ -297,8 +310,8 @@ namespace SelsaRo
         }
 
         /// <summary>
-        /// Counts elapsed seconds and gives up at paymentWaitSeconds; the counter is never reset
-        /// between requests.
+        /// Counts elapsed seconds and gives up at paymentWaitSeconds; each request starts from
+        /// zero.
         /// </summary>
         private void ResponseProcessTimer_Elapsed(object sender, ElapsedEventArgs e)
         {

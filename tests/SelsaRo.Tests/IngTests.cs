@@ -49,6 +49,56 @@ namespace SelsaRo.Tests
         }
 
         /// <summary>
+        /// A terminal that prints its receipt and then closes, or falls silent, still gets the sale
+        /// answered, and soon.
+        /// </summary>
+        [Fact]
+        public void ATerminalThatStopsAfterTheReceiptIsAnswered()
+        {
+            Launch();
+            foreach (bool closes in new[] { true, false })
+            {
+                TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                Task terminal = Task.Run(() =>
+                {
+                    using Socket client = listener.AcceptSocket();
+                    byte[] buffer = new byte[256];
+                    client.Receive(buffer);
+                    client.Send(Encoding.ASCII.GetBytes("\u0006\u0011990\u001CRCPthank you"));
+                    client.Receive(buffer, 3, SocketFlags.None);
+                    if (!closes)
+                    {
+                        client.Receive(buffer);
+                    }
+                });
+                string sale = Sale.Replace("PORT", ((IPEndPoint)listener.LocalEndpoint).Port + ",\"paymentWaitSeconds\":" + (closes ? 30 : 2));
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+
+                Assert.Equal(-1, Json(Http(8099, "/sale", sale)).GetProperty("status").GetInt32());
+                Assert.True(watch.Elapsed.TotalSeconds < 10, "answered after " + watch.Elapsed);
+                terminal.Wait();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void OneTerminalInstanceServesSalesInTurn()
+        {
+            using IngPeer peer = new IngPeer(0);
+            IngTerminal terminal = new IngTerminal();
+            foreach (string amount in new[] { "000000001000", "000000002000" })
+            {
+                Request request = new Request { terminalIP = "127.0.0.1", terminalPort = peer.Port, transactionType = "00" };
+                request.data.Add(new DataNode("9F02", amount));
+                Response sale = terminal.ProcessRequest(request);
+
+                Assert.Equal("APPROVED", sale.statusMessage);
+                Assert.Equal("9F02" + amount, sale.dataNodes.Single(n => n.tag == "F01").value);
+            }
+        }
+
+        /// <summary>
         /// Runs one sale against a terminal that plays the script after the request.
         /// </summary>
         static Response Exchange(Action<Socket> script, int paymentWaitSeconds = 120)
@@ -85,6 +135,10 @@ namespace SelsaRo.Tests
             Assert.Equal(1, sale.status);
             Assert.Equal("Partial Approved", sale.statusMessage);
             Assert.Equal(new[] { "T01=first", "T02=x", "RCP=thank you" }, sale.dataNodes.Select(n => n.tag + "=" + n.value));
+
+            var unknown = Exchange(client => client.Send(Encoding.ASCII.GetBytes("\u001155\u001CT01x")));
+            Assert.Equal(55, unknown.status);
+            Assert.Null(unknown.statusMessage);
 
             var silent = Exchange(client => { }, paymentWaitSeconds: 2);
             Assert.Equal(994, silent.status);

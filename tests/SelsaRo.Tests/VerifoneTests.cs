@@ -1,8 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 using Peers;
 using Xunit;
@@ -46,11 +49,14 @@ namespace SelsaRo.Tests
                 new[] { PayIngFeatures.EnableSybeno, PayIngFeatures.EnableVerifone, PayIngFeatures.EnablePrinters, PayIngFeatures.EnableScale });
         }
 
+        const string Declined = "\u0002\n{\"message\":\"MSG\",\"data\":{\"data\":{\"host\":{\"responseCode\":\"10\",\"responseText\":\"DECLINED\"}}}}\n\u0003\n";
+
         /// <summary>
         /// Sends the request through VeriTerminal to a terminal that keeps the frame it got and
-        /// answers ACK, then a MSG with host code 10.
+        /// answers ACK, then after replyDelay milliseconds the reply (null: it closes instead), and
+        /// checks that the terminal's connection is closed at the end.
         /// </summary>
-        static (string Frame, Response Response) Exchange(Request request)
+        static (string Frame, Response Response) Exchange(Request request, VeriTerminal veriTerminal = null, string reply = Declined, int replyDelay = 0)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -65,14 +71,27 @@ namespace SelsaRo.Tests
                     frame.Add(one[0]);
                 }
                 while (frame.Count < 3 || frame[^2] != 0x03);
-                client.Send(Encoding.ASCII.GetBytes("\u0002\n{\"message\":\"ACK\"}\n\u0003\n\u0002\n{\"message\":\"MSG\",\"data\":{\"data\":{\"host\":{\"responseCode\":\"10\",\"responseText\":\"DECLINED\"}}}}\n\u0003\n"));
-                client.Receive(one);
+                client.Send(Encoding.ASCII.GetBytes("\u0002\n{\"message\":\"ACK\"}\n\u0003\n"));
+                if (reply != null)
+                {
+                    Thread.Sleep(replyDelay);
+                    client.Send(Encoding.ASCII.GetBytes(reply));
+                    client.Receive(one);
+                }
                 return Encoding.ASCII.GetString(frame.ToArray());
             });
             request.terminalIP = "127.0.0.1";
             request.terminalPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Response response = new VeriTerminal().ProcessRequest(request);
-            listener.Stop();
+            Response response;
+            try
+            {
+                response = (veriTerminal ?? new VeriTerminal()).ProcessRequest(request);
+            }
+            finally
+            {
+                listener.Stop();
+                Assert.True(terminal.Wait(5000), "the terminal's connection was left open");
+            }
             return (terminal.Result, response);
         }
 
@@ -93,6 +112,26 @@ namespace SelsaRo.Tests
             Assert.Contains("\"data\":{\"clerk\":{\"id\":\"1\"},\"data\":{\"tranNo\":\"42\"}}", Exchange(new Request { transactionType = "Void", tranNo = "42" }).Frame);
             Assert.Contains("\"data\":{\"data\":{\"tranNo\":\"42\",\"authorizedAmount\":\"3.00\"}}", Exchange(new Request { transactionType = "Reversal", tranNo = "42", authorizedAmount = 3 }).Frame);
             Assert.Contains("\"data\":{\"clerk\":{\"id\":\"1\"},\"data\":{\"totalAmount\":\"9.90\"}}", Exchange(new Request { transactionType = "Refund", totalAmount = 9.9 }).Frame);
+        }
+
+        [Fact]
+        public void OneTerminalInstanceWaitsTheFullTimeOnEachRequest()
+        {
+            VeriTerminal veriTerminal = new VeriTerminal();
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(10, Exchange(new Request { transactionType = "Sale", paymentWaitSeconds = 2 }, veriTerminal, replyDelay: 1500).Response.status);
+            }
+        }
+
+        [Fact]
+        public void TerminalFailuresEndTheExchange()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.Equal(994, Exchange(new Request { transactionType = "Sale", paymentWaitSeconds = 5 }, reply: null).Response.status);
+            Assert.True(watch.Elapsed.TotalSeconds < 3, "answered after " + watch.Elapsed);
+
+            Assert.Throws<NullReferenceException>(() => Exchange(new Request { transactionType = "Sale" }, reply: "\u0002\n{\"message\":\"MSG\",\"data\":{}}\n\u0003\n"));
         }
     }
 }
