@@ -126,6 +126,9 @@ StartCommandFlags flags, int startId)
         public override void OnDestroy()
         {
             base.OnDestroy();
+            // Released here, since a reader still inside its read when the service stopped would
+            // start it again.
+            ScaleWatchdogTimer.Dispose();
         }
 
         public void StopService()
@@ -187,7 +190,9 @@ StartCommandFlags flags, int startId)
                     serverSocket.Listen(10);
                     Socket ClientSocket = serverSocket.Accept();
                     ClientSocket.ReceiveBufferSize = 8192;
+                    ClientSocket.ReceiveTimeout = ClientReceiveTimeout;
                     clientHandler(ClientSocket);
+                    ClientSocket.Close();
                 }
                 catch (System.Exception)
                 {
@@ -295,14 +300,14 @@ StartCommandFlags flags, int startId)
                                     ContentLength = Convert.ToInt32(Rex.Replace(CL, ""));
                                 }
 
-                                if (header.Contains("Origin:"))
+                                if (header.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    Origin = header.Split(' ')[1];
+                                    Origin = header.Substring("Origin:".Length);
                                     Origin = Origin.Replace(" ", "");
                                 }
                             }
 
-                            if (!Origin.ToLower().Contains("nortaren.com"))
+                            if (!IsAuthorizedOrigin(Origin))
                             {
                                 Response errorResponse = new Response
                                 {
@@ -441,14 +446,22 @@ StartCommandFlags flags, int startId)
                                 ContentLength = Convert.ToInt32(Rex.Replace(CL, ""));
                             }
 
-                            if (header.Contains("Origin:"))
+                            if (header.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase))
                             {
-                                Origin = header.Split(' ')[1];
+                                Origin = header.Substring("Origin:".Length);
                                 Origin = Origin.Replace(" ", "");
                             }
                         }
 
-                        if (ContentLength <= 0)
+                        if (!IsAuthorizedOrigin(Origin))
+                        {
+                            Response response = new Response();
+                            response.status = 995;
+                            response.statusMessage = "Origin of request is not authorized";
+                            responseData = System.Text.Json.JsonSerializer.Serialize(response);
+                            responseData = responseData.Replace("\r\n", "");
+                        }
+                        else if (ContentLength <= 0)
                         {
                             Response response = new Response();
                             response.status = 991;
@@ -505,6 +518,21 @@ StartCommandFlags flags, int startId)
             {
                 Logger.UpdateLog("VeriRestClientFunction(): " + eX.Message);
             }
+        }
+
+        /// <summary>
+        /// The POS page's site is nortaren.com or one of its subdomains, so the host that the
+        /// Origin header names must be that one, not merely contain its name.
+        /// </summary>
+        static bool IsAuthorizedOrigin(string Origin)
+        {
+            Uri OriginUri;
+            if (!Uri.TryCreate(Origin.Trim(), UriKind.Absolute, out OriginUri))
+            {
+                return false;
+            }
+            string Host = OriginUri.Host.ToLower();
+            return (Host == "nortaren.com") || Host.EndsWith(".nortaren.com");
         }
 
         byte[] ReadRestHeader(Socket ClientSocket)
@@ -639,7 +667,7 @@ StartCommandFlags flags, int startId)
                     Tasks.Add(timeCheck);
                 } // End of for loop
 
-                System.Threading.Thread.Sleep(7000);      //Wait for search to be done
+                System.Threading.Tasks.Task.WaitAll(Tasks.ToArray());      //Wait for search to be done
             }
             catch (System.Exception exx)
             {
@@ -736,6 +764,11 @@ StartCommandFlags flags, int startId)
 
         static internal bool ScaleThreadRunning = false;
         static bool isRunning = false;
+        /// <summary>
+        /// Clients are served one at a time, so one that sends nothing for this many milliseconds
+        /// is let go, and the next one is served.
+        /// </summary>
+        static internal int ClientReceiveTimeout = 5000;
 
         /// <summary>
         /// Scale Thread functions
@@ -752,8 +785,12 @@ StartCommandFlags flags, int startId)
         {
             try
             {
-                serialHelper.ConnectSerial();
-                SerialHelper_DataReceived();
+                // One reader a connection: a connected port already has its reader.
+                if (!serialHelper.isConnected)
+                {
+                    serialHelper.ConnectSerial();
+                    SerialHelper_DataReceived();
+                }
                 if ((serialHelper.isConnected == true) && (scaleType == 2))
                 {
                     serialHelper.SetParameters(9600, 7, Hoho.Android.UsbSerial.Driver.StopBits.One, Hoho.Android.UsbSerial.Driver.Parity.Odd); //Data Logic 9x00
@@ -880,7 +917,13 @@ StartCommandFlags flags, int startId)
                 List<byte> weightData = new List<byte>();
                 byte streamByte = 0;
 
-                if ((scaleStream.Contains((byte)0x3D)) && (scaleStream.Count >= 9))
+                bool frameIn;
+                lock (streamLock)
+                {
+                    // The sync byte and the 8 weight bytes after it must all be in.
+                    frameIn = (scaleStream.IndexOf((byte)0x3D) >= 0) && (scaleStream.Count - scaleStream.IndexOf((byte)0x3D) >= 9);
+                }
+                if (frameIn)
                 {
                     lock (streamLock)
                     {
@@ -934,7 +977,12 @@ StartCommandFlags flags, int startId)
                 List<byte> weightData = new List<byte>();
                 byte streamByte = 0;
 
-                if ((scaleStream.Contains((byte)0x0D)) && (scaleStream.Count >= 8))
+                bool frameIn;
+                lock (streamLock)
+                {
+                    frameIn = (scaleStream.Contains((byte)0x0D)) && (scaleStream.Count >= 8);
+                }
+                if (frameIn)
                 {
                     lock (streamLock)
                     {
@@ -984,7 +1032,13 @@ StartCommandFlags flags, int startId)
                 List<byte> weightData = new List<byte>();
                 byte streamByte = 0;
 
-                if ((scaleStream.Contains((byte)0xA8)) && (scaleStream.Count >= 23))
+                bool frameIn;
+                lock (streamLock)
+                {
+                    // The sync byte and the 22 bytes after it must all be in.
+                    frameIn = (scaleStream.IndexOf((byte)0xA8) >= 0) && (scaleStream.Count - scaleStream.IndexOf((byte)0xA8) >= 23);
+                }
+                if (frameIn)
                 {
                     lock (streamLock)
                     {

@@ -137,7 +137,7 @@ namespace SelsaRo
                 {
 
                     // Only the first driver with vendor id 1659 is kept; if none matches, driver
-                    // keeps its earlier value, which may be null.
+                    // keeps its earlier value; a null one ends the connect in the catch below.
                     if (driver.Device.VendorId == 1659)
                     {
                         this.driver = driver;
@@ -150,6 +150,7 @@ namespace SelsaRo
             catch (Exception ex)
             {
                 ShowToast("0" + ex.Message);
+                return false;
             }
 
             try
@@ -182,8 +183,7 @@ namespace SelsaRo
 
                 port.Open(usbConnection);
 
-                // Baud rate is fixed at 9600 here, so the baudRate field has no effect on connect.
-                port.SetParameters(9600, 8, StopBits.One, Parity.None);
+                port.SetParameters(baudRate, 8, StopBits.One, Parity.None);
             }
             catch (Java.IO.IOException ex)
             {
@@ -218,6 +218,7 @@ namespace SelsaRo
                 ShowToast("4" + ex.Message);
             }
 
+            usbConnection.Close();
             return false;
         }
 
@@ -255,16 +256,15 @@ namespace SelsaRo
         }
 
         /// <summary>
-        /// Connects on demand, but the result of ConnectSerial is ignored, so port may still be
-        /// null when Write runs.
+        /// Connects on demand; when that fails, nothing is written.
         /// </summary>
         public void WriteToSerial(byte[] data)
         {
             try
             {
-                if (isConnected == false)
+                if ((isConnected == false) && !ConnectSerial())
                 {
-                    ConnectSerial();
+                    return;
                 }
                 // Write waits at most 1000 ms.
                 port.Write(data, 1000);

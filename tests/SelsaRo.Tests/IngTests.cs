@@ -41,11 +41,31 @@ namespace SelsaRo.Tests
             string closedPort = Sale.Replace("PORT", "9");
 
             Assert.Equal(995, Json(Http(8099, "/sale", closedPort, origin: null)).GetProperty("status").GetInt32());
+            Assert.Equal(995, Json(Http(8099, "/sale", closedPort, origin: "https://nortaren.com.example.org")).GetProperty("status").GetInt32());
             Assert.Equal(991, Json(Http(8099, "/sale", "")).GetProperty("status").GetInt32());
             var notJson = Json(Http(8099, "/sale", "sale please"));
             Assert.Equal(-1, notJson.GetProperty("status").GetInt32());
             Assert.Contains("'s' is an invalid start of a value", notJson.GetProperty("statusMessage").GetString());
             Assert.Equal(993, Json(Http(8099, "/sale", closedPort)).GetProperty("status").GetInt32());
+        }
+
+        [Fact]
+        public void AnIdleClientDoesNotHoldUpTheNextOne()
+        {
+            APIService.ClientReceiveTimeout = 300;
+            try
+            {
+                Launch();
+                using Socket idle = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                idle.Connect(IPAddress.Loopback, 8099);
+                idle.Send(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\n"));
+
+                Assert.Equal("Sybeno", Json(Http(8099, "/")).GetProperty("service").GetString());
+            }
+            finally
+            {
+                APIService.ClientReceiveTimeout = 5000;
+            }
         }
 
         /// <summary>

@@ -27,10 +27,13 @@ namespace SelsaRo.Tests
 
         /// <summary>
         /// Starts the service with the scale on, as a new process of the app meets a scale: no
-        /// protocol known.
+        /// protocol known. A scale thread of the stopped service first sees it stop, as it does
+        /// before a person's next tap.
         /// </summary>
         void StartScaleService()
         {
+            Thread previous = (Thread)typeof(APIService).GetField("ScaleThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(WaitFor(() => previous == null || !previous.IsAlive), "the scale thread goes on");
             typeof(APIService).GetField("scaleType", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, -1);
             StartService(scale: true);
         }
@@ -83,6 +86,28 @@ namespace SelsaRo.Tests
         }
 
         /// <summary>
+        /// A scale whose frames ("ZAK", two zero bytes, "=" and the weight reversed) reach the app in
+        /// two pieces.
+        /// </summary>
+        sealed class SplitFrameScale : Peer
+        {
+            public SplitFrameScale() : base(0)
+            {
+            }
+
+            protected override void Serve(Socket client)
+            {
+                while (true)
+                {
+                    client.Send(Encoding.ASCII.GetBytes("ZAK\0\0=532"));
+                    Thread.Sleep(40);
+                    client.Send(Encoding.ASCII.GetBytes(".1000"));
+                    Thread.Sleep(60);
+                }
+            }
+        }
+
+        /// <summary>
         /// A Star-MGT scale streams its frames once it has been sent its command after 0xA8.
         /// </summary>
         sealed class StarMgtScale : Peer
@@ -108,9 +133,21 @@ namespace SelsaRo.Tests
         }
 
         [Fact]
+        public void WritingWithNoScaleAttachedWritesNothing()
+        {
+            Install();
+            SerialHelper.context = Android.App.Application.Context;
+            SerialHelper serial = new SerialHelper();
+            serial.Init();
+
+            serial.WriteToSerial(new byte[] { 0x53, 0x31, 0x31, 0x0D });
+            Assert.False(serial.IsConnected());
+        }
+
+        [Fact]
         public void TheScaleThreadDetectsEachProtocol()
         {
-            foreach (var (scale, expected) in new (Peer, string)[] { (new ScalePeer(0, 12.5m), "12.500"), (new DataLogicScale(), "2.920"), (new StarMgtScale(), "1.236") })
+            foreach (var (scale, expected) in new (Peer, string)[] { (new ScalePeer(0, 12.5m), "12.500"), (new DataLogicScale(), "2.920"), (new StarMgtScale(), "1.236"), (new SplitFrameScale(), "1.235") })
             {
                 using (scale)
                 {
@@ -118,6 +155,7 @@ namespace SelsaRo.Tests
                     Devices.Set(new[] { "usb Scale /dev/bus/usb/001/005 1659 8963 127.0.0.1:" + scale.Port });
 
                     Assert.True(Weighs(expected), scale.GetType().Name + ": " + weight);
+                    Assert.Equal(expected, Json(Http(8101, "/readScale")).GetProperty("weight").GetString());
                     StopService();
                 }
             }

@@ -22,7 +22,7 @@ namespace SelsaRo.Tests
 
             Assert.Equal("Verifone", Json(Http(8089, "/")).GetProperty("service").GetString());
             var response = Json(Http(8089, "/", "{\"terminalIP\":\"127.0.0.1\",\"terminalPort\":" + terminal.Port
-                + ",\"transactionType\":\"Sale\",\"baseAmount\":12.5,\"taxAmount\":1,\"clerkId\":\"7\"}", origin: null));
+                + ",\"transactionType\":\"Sale\",\"baseAmount\":12.5,\"taxAmount\":1,\"clerkId\":\"7\"}"));
 
             Assert.Equal(0, response.GetProperty("status").GetInt32());
             Assert.Equal("APPROVED", response.GetProperty("statusMessage").GetString());
@@ -35,6 +35,7 @@ namespace SelsaRo.Tests
         {
             StartService(verifone: true);
 
+            Assert.Equal(995, Json(Http(8089, "/", "{}", origin: null)).GetProperty("status").GetInt32());
             Assert.Equal(991, Json(Http(8089, "/", "")).GetProperty("status").GetInt32());
             Assert.Equal(993, Json(Http(8089, "/", "{\"terminalIP\":\"127.0.0.1\",\"terminalPort\":9,\"transactionType\":\"Void\"}")).GetProperty("status").GetInt32());
         }
