@@ -79,24 +79,20 @@ namespace SelsaRo.Tests
             foreach (bool closes in new[] { true, false })
             {
                 TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                Task terminal = Task.Run(() =>
+                Task terminal = Terminal(listener, client =>
                 {
-                    using Socket client = listener.AcceptSocket();
-                    byte[] buffer = new byte[256];
-                    client.Receive(buffer);
                     client.Send(Encoding.ASCII.GetBytes("\u0006\u0011990\u001CRCPthank you"));
-                    client.Receive(buffer, 3, SocketFlags.None);
-                    if (!closes)
+                    client.Receive(new byte[3]);
+                    if (closes)
                     {
-                        client.Receive(buffer);
+                        client.Shutdown(SocketShutdown.Send);
                     }
                 });
                 string sale = Sale.Replace("PORT", ((IPEndPoint)listener.LocalEndpoint).Port + ",\"paymentWaitSeconds\":" + (closes ? 30 : 2));
                 var watch = System.Diagnostics.Stopwatch.StartNew();
 
                 Assert.Equal(-1, Json(Http(8099, "/sale", sale)).GetProperty("status").GetInt32());
-                Assert.True(watch.Elapsed.TotalSeconds < 10, "answered after " + watch.Elapsed);
+                Assert.True(watch.Elapsed.TotalSeconds < 10, (closes ? "closed" : "silent") + " terminal: answered after " + watch.Elapsed);
                 terminal.Wait();
                 listener.Stop();
             }
@@ -119,13 +115,13 @@ namespace SelsaRo.Tests
         }
 
         /// <summary>
-        /// Runs one sale against a terminal that plays the script after the request.
+        /// Starts a terminal that plays the script after the request, then waits until the
+        /// connection is closed.
         /// </summary>
-        static Response Exchange(Action<Socket> script, int paymentWaitSeconds = 120)
+        static Task Terminal(TcpListener listener, Action<Socket> script)
         {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            Task terminal = Task.Run(() =>
+            return Task.Run(() =>
             {
                 using Socket client = listener.AcceptSocket();
                 byte[] buffer = new byte[256];
@@ -133,6 +129,15 @@ namespace SelsaRo.Tests
                 script(client);
                 client.Receive(buffer);
             });
+        }
+
+        /// <summary>
+        /// Runs one sale against a terminal that plays the script after the request.
+        /// </summary>
+        static Response Exchange(Action<Socket> script, int paymentWaitSeconds = 120)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            Task terminal = Terminal(listener, script);
             Request request = new Request { terminalIP = "127.0.0.1", terminalPort = ((IPEndPoint)listener.LocalEndpoint).Port, transactionType = "00", paymentWaitSeconds = paymentWaitSeconds };
             request.data.Add(new DataNode("9F02", "000000001000"));
             Response response = new IngTerminal().ProcessRequest(request);
