@@ -194,9 +194,14 @@ StartCommandFlags flags, int startId)
                     clientHandler(ClientSocket);
                     ClientSocket.Close();
                 }
+                catch (ObjectDisposedException)
+                {
+                    // This listener was closed; a restarted service listens on a new one.
+                    break;
+                }
                 catch (System.Exception)
                 {
-                    // Listener was closed or a transient error - keep loop alive while isRunning
+                    // Listener was closed under Accept or a transient error - keep loop alive while isRunning
                 }
             }
         }

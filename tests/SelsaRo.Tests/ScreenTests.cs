@@ -1,7 +1,10 @@
+using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.Host;
 using Xunit;
@@ -119,6 +122,18 @@ namespace SelsaRo.Tests
             Assert.True(Showed("== no screen =="));
             Listening(8099);
             Assert.Equal("Sybeno", Json(Http(8099, "/")).GetProperty("service").GetString());
+
+            // Stopped and started again while a client is connected, the stopped service's listener
+            // thread ends once that client is served, rather than spin on its closed socket.
+            using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                client.Connect(IPAddress.Loopback, 8099);
+                StopService();
+                Launch();
+            }
+            TimeSpan busy = Process.GetCurrentProcess().TotalProcessorTime;
+            Thread.Sleep(2000);
+            Assert.True(Process.GetCurrentProcess().TotalProcessorTime - busy < TimeSpan.FromMilliseconds(500));
         }
 
         [Fact]
