@@ -926,7 +926,8 @@ StartCommandFlags flags, int startId)
                 lock (streamLock)
                 {
                     // The sync byte and the 8 weight bytes after it must all be in.
-                    frameIn = (scaleStream.IndexOf((byte)0x3D) >= 0) && (scaleStream.Count - scaleStream.IndexOf((byte)0x3D) >= 9);
+                    int sync = scaleStream.IndexOf((byte)0x3D);
+                    frameIn = (sync >= 0) && (scaleStream.Count - sync >= 9);
                 }
                 if (frameIn)
                 {
@@ -1041,7 +1042,8 @@ StartCommandFlags flags, int startId)
                 lock (streamLock)
                 {
                     // The sync byte and the 22 bytes after it must all be in.
-                    frameIn = (scaleStream.IndexOf((byte)0xA8) >= 0) && (scaleStream.Count - scaleStream.IndexOf((byte)0xA8) >= 23);
+                    int sync = scaleStream.IndexOf((byte)0xA8);
+                    frameIn = (sync >= 0) && (scaleStream.Count - sync >= 23);
                 }
                 if (frameIn)
                 {

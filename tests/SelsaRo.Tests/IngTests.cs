@@ -52,6 +52,7 @@ namespace SelsaRo.Tests
         [Fact]
         public void AnIdleClientDoesNotHoldUpTheNextOne()
         {
+            int timeout = APIService.ClientReceiveTimeout;
             APIService.ClientReceiveTimeout = 300;
             try
             {
@@ -64,7 +65,7 @@ namespace SelsaRo.Tests
             }
             finally
             {
-                APIService.ClientReceiveTimeout = 5000;
+                APIService.ClientReceiveTimeout = timeout;
             }
         }
 
