@@ -263,7 +263,7 @@ StartCommandFlags flags, int startId)
                         ConnectScale();
                         if (!serialHelper.IsConnected())
                         {
-                            l<int, string> response = new l<int, string>(-1, "scale not connected");
+                            var response = new { status = -1, statusMessage = "scale not connected" };
                             responseData = System.Text.Json.JsonSerializer.Serialize(response);
                             responseData = responseData.Replace("\r\n", "");
                         }
@@ -756,7 +756,7 @@ StartCommandFlags flags, int startId)
             try
             {
                 System.Threading.Thread.Sleep(50);
-                m<int, string, string> response = new m<int, string, string>(0, "Success", currentWeight.ToString("0.000"));
+                var response = new { status = 0, statusMessage = "Success", weight = currentWeight.ToString("0.000") };
                 Response = System.Text.Json.JsonSerializer.Serialize(response);
                 Response = Response.Replace("\r\n", "");
                 Response = Response.Replace("\n", "");
