@@ -67,7 +67,7 @@ StartCommandFlags flags, int startId)
                     new NotificationCompat.Builder(context)
                     .SetContentTitle("Pay-Ing Service")
                     .SetContentText("Running: " + enabledSummary)
-                    .SetSmallIcon(2131165337)
+                    .SetSmallIcon(Resource.Drawable.ic_notification)
                     .SetContentIntent(pendingIntent)
                     .SetOngoing(true)
                     .SetChannelId("SelsaRo")
@@ -94,10 +94,10 @@ StartCommandFlags flags, int startId)
                 }
                 #endregion
 
-                TryStartPortListener(PayIngFeatures.EnableSybeno, 8099, ref SybenoServerSocket, ref SybenoServerThread, SybenoClientFunction);
-                TryStartPortListener(PayIngFeatures.EnablePrinters, 8100, ref PrintersServerSocket, ref PrintersServerThread, PrintersClientFunction);
-                TryStartPortListener(PayIngFeatures.EnableScale, 8101, ref ScaleServerSocket, ref ScaleServerThread, ScaleClientFunction);
-                TryStartPortListener(PayIngFeatures.EnableVerifone, 8089, ref VerifoneServerSocket, ref VerifoneServerThread, VeriRestClientFunction);
+                TryStartPortListener(PayIngFeatures.EnableSybeno, PayIngFeatures.SybenoPort, ref SybenoServerSocket, ref SybenoServerThread, SybenoClientFunction);
+                TryStartPortListener(PayIngFeatures.EnablePrinters, PayIngFeatures.PrintersPort, ref PrintersServerSocket, ref PrintersServerThread, PrintersClientFunction);
+                TryStartPortListener(PayIngFeatures.EnableScale, PayIngFeatures.ScalePort, ref ScaleServerSocket, ref ScaleServerThread, ScaleClientFunction);
+                TryStartPortListener(PayIngFeatures.EnableVerifone, PayIngFeatures.VerifonePort, ref VerifoneServerSocket, ref VerifoneServerThread, VeriRestClientFunction);
                 binder = new MiddlewareServiceBinder(this);
             }
             return StartCommandResult.Sticky;
@@ -224,17 +224,17 @@ StartCommandFlags flags, int startId)
 
         internal void SybenoClientFunction(Socket ClientSocket)
         {
-            RestClientFunction(ClientSocket, "Sybeno", 8099, sybenoOnly: true);
+            RestClientFunction(ClientSocket, "Sybeno", PayIngFeatures.SybenoPort, sybenoOnly: true);
         }
 
         internal void PrintersClientFunction(Socket ClientSocket)
         {
-            RestClientFunction(ClientSocket, "Printers", 8100, printersOnly: true);
+            RestClientFunction(ClientSocket, "Printers", PayIngFeatures.PrintersPort, printersOnly: true);
         }
 
         internal void ScaleClientFunction(Socket ClientSocket)
         {
-            RestClientFunction(ClientSocket, "Scale", 8101, scaleOnly: true);
+            RestClientFunction(ClientSocket, "Scale", PayIngFeatures.ScalePort, scaleOnly: true);
         }
 
         internal void RestClientFunction(Socket ClientSocket, string serviceName, int port,
@@ -282,7 +282,7 @@ StartCommandFlags flags, int startId)
                         {
                             Response errorResponse = new Response
                             {
-                                status = 992,
+                                status = ResponseCodes.InvalidData,
                                 statusMessage = "POST not supported on Scale port " + port
                             };
                             responseData = System.Text.Json.JsonSerializer.Serialize(errorResponse);
@@ -316,8 +316,8 @@ StartCommandFlags flags, int startId)
                             {
                                 Response errorResponse = new Response
                                 {
-                                    status = 995,
-                                    statusMessage = "Origin of request is not authorized"
+                                    status = ResponseCodes.OriginNotAuthorized,
+                                    statusMessage = ResponseCodesText.OriginNotAuthorized
                                 };
                                 responseData = System.Text.Json.JsonSerializer.Serialize(errorResponse);
                                 responseData = responseData.Replace("\r\n", "");
@@ -334,8 +334,8 @@ StartCommandFlags flags, int startId)
                             {
                                 Response errorResponse = new Response
                                 {
-                                    status = 991,
-                                    statusMessage = "No request data received"
+                                    status = ResponseCodes.NoReqData,
+                                    statusMessage = ResponseCodesText.NoReqData
                                 };
                                 responseData = System.Text.Json.JsonSerializer.Serialize(errorResponse);
                                 responseData = responseData.Replace("\r\n", "");
@@ -376,7 +376,7 @@ StartCommandFlags flags, int startId)
                                         {
                                             Response errorResponse = new Response
                                             {
-                                                status = 992,
+                                                status = ResponseCodes.InvalidData,
                                                 statusMessage = "Unsupported request on port " + port
                                             };
                                             responseData = System.Text.Json.JsonSerializer.Serialize(errorResponse);
@@ -431,7 +431,7 @@ StartCommandFlags flags, int startId)
                     bool IsActive = false;
                     if (Request.StartsWith("GET /"))
                     {
-                        responseData = PayIngFeatures.HealthCheckJson("Verifone", 8089);
+                        responseData = PayIngFeatures.HealthCheckJson("Verifone", PayIngFeatures.VerifonePort);
                     }
                     else
                     if (Request.StartsWith("POST /"))
@@ -461,16 +461,16 @@ StartCommandFlags flags, int startId)
                         if (!IsAuthorizedOrigin(Origin))
                         {
                             Response response = new Response();
-                            response.status = 995;
-                            response.statusMessage = "Origin of request is not authorized";
+                            response.status = ResponseCodes.OriginNotAuthorized;
+                            response.statusMessage = ResponseCodesText.OriginNotAuthorized;
                             responseData = System.Text.Json.JsonSerializer.Serialize(response);
                             responseData = responseData.Replace("\r\n", "");
                         }
                         else if (ContentLength <= 0)
                         {
                             Response response = new Response();
-                            response.status = 991;
-                            response.statusMessage = "No request data received";
+                            response.status = ResponseCodes.NoReqData;
+                            response.statusMessage = ResponseCodesText.NoReqData;
                             responseData = System.Text.Json.JsonSerializer.Serialize(response);
                             responseData = responseData.Replace("\r\n", "");
                         }

@@ -56,14 +56,14 @@ namespace SelsaRo
                     }
                     else
                     {
-                        response.status = 994;
-                        response.statusMessage = "No response from terminal";
+                        response.status = ResponseCodes.NoTerminalResponse;
+                        response.statusMessage = ResponseCodesText.NoTerminalResponse;
                     }
                 }
                 else
                 {
-                    response.status = 993;
-                    response.statusMessage = "Terminal connection failed";
+                    response.status = ResponseCodes.TerminalConnFail;
+                    response.statusMessage = ResponseCodesText.TerminalConnFail;
                 }
             }
             finally
