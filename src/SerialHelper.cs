@@ -74,7 +74,7 @@ namespace SelsaRo
 
         public List<string> GetDeviceNames()
         {
-            IList<IUsbSerialDriver> availableDrivers = FindAllDriversAsync(usbManager);
+            IList<IUsbSerialDriver> availableDrivers = FindAllDrivers(usbManager);
             List<string> portInfo = new List<string>(); 
 
             foreach (IUsbSerialDriver driver in availableDrivers)
@@ -92,7 +92,7 @@ namespace SelsaRo
         /// </summary>
         public bool GetDevicePorts()
         {
-            IList<IUsbSerialDriver> availableDrivers = FindAllDriversAsync(usbManager);
+            IList<IUsbSerialDriver> availableDrivers = FindAllDrivers(usbManager);
             List<string> portInfo = new List<string>();
 
             foreach (IUsbSerialDriver driver in availableDrivers)
@@ -110,13 +110,12 @@ namespace SelsaRo
         }
 
         /// <summary>
-        /// Runs synchronously despite its name; the default probe table only recognises the chip
-        /// families it already lists.
+        /// The default probe table only recognises the chip families it already lists.
         /// </summary>
-        internal static IList<IUsbSerialDriver> FindAllDriversAsync(UsbManager usbManager)
+        internal static IList<IUsbSerialDriver> FindAllDrivers(UsbManager usbManager)
         {
-            ProbeTable customTable = UsbSerialProber.DefaultProbeTable; 
-            UsbSerialProber prober = new UsbSerialProber(customTable);
+            ProbeTable probeTable = UsbSerialProber.DefaultProbeTable; 
+            UsbSerialProber prober = new UsbSerialProber(probeTable);
             return prober.FindAllDrivers(usbManager);
         }
 
@@ -124,7 +123,7 @@ namespace SelsaRo
         {
             try
             {
-                IList<IUsbSerialDriver> availableDrivers = FindAllDriversAsync(usbManager);
+                IList<IUsbSerialDriver> availableDrivers = FindAllDrivers(usbManager);
 
                 // With no serial drivers at all there is nothing to open, so it fails before
                 // asking for permission.
