@@ -242,9 +242,7 @@ StartCommandFlags flags, int startId)
         {
             try
             {
-                int RecSize = 40;
-                byte[] buffer1 = new byte[RecSize];
-                string ClientIP = ((System.Net.IPEndPoint)ClientSocket.RemoteEndPoint).Address.ToString();
+                byte[] buffer1;
 
                 while (ClientSocket.IsConnected())
                 {
@@ -419,9 +417,7 @@ StartCommandFlags flags, int startId)
         {
             try
             {
-                int RecSize = 40;
-                byte[] buffer1 = new byte[RecSize];
-                string ClientIP = ((System.Net.IPEndPoint)ClientSocket.RemoteEndPoint).Address.ToString();
+                byte[] buffer1;
 
                 while (ClientSocket.IsConnected())
                 {
@@ -830,8 +826,7 @@ StartCommandFlags flags, int startId)
                 int noData = 0;
                 while (isRunning)
                 {
-                    bool Connected = false;
-                    Connected = serialHelper.isConnected;
+                    bool Connected = serialHelper.isConnected;
                     System.Threading.Thread.Sleep(10);
                     if (Connected)
                     {
@@ -1083,13 +1078,10 @@ StartCommandFlags flags, int startId)
         {
             System.Threading.Tasks.Task.Factory.StartNew(() =>
             {
-                byte[] TempBuffer = new byte[1024];
-                int Counter = 0;
                 while (IsRunning && (serialHelper.isConnected))
                 {
-                    TempBuffer = new byte[1024];
-                    Counter = 0;
-                    Counter = serialHelper.port.Read(TempBuffer, 1000);
+                    byte[] TempBuffer = new byte[1024];
+                    int Counter = serialHelper.port.Read(TempBuffer, 1000);
                     if (Counter > 0)
                     {
                         ScaleWatchdogTimer.Stop();

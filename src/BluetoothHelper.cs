@@ -205,11 +205,8 @@ namespace SelsaRo
                     DisplayToast("Socket unable to connect");
                 }
 
-                Java.IO.BufferedReader pR=null;
-                Java.IO.BufferedWriter pW=null;
-
-                pR = new Java.IO.BufferedReader(new Java.IO.InputStreamReader(_socket.InputStream));
-                pW = new Java.IO.BufferedWriter(new Java.IO.OutputStreamWriter(_socket.OutputStream));
+                Java.IO.BufferedReader pR = new Java.IO.BufferedReader(new Java.IO.InputStreamReader(_socket.InputStream));
+                Java.IO.BufferedWriter pW = new Java.IO.BufferedWriter(new Java.IO.OutputStreamWriter(_socket.OutputStream));
 
                 // The raw bytes go straight to the output stream; the writer only adds the
                 // trailing newline.

@@ -31,9 +31,7 @@ namespace SelsaRo
                 hexString = hexString.Replace(" ", "");
                 for (int i = 0; i < hexString.Length; i += 2)
                 {
-                    String hs = string.Empty;
-
-                    hs = hexString.Substring(i, 2);
+                    string hs = hexString.Substring(i, 2);
                     uint decval = System.Convert.ToUInt32(hs, 16);
                     char character = System.Convert.ToChar(decval);
                     ascii += character;
@@ -89,7 +87,7 @@ namespace SelsaRo
 
         public static int GetHexVal(char hex)
         {
-            int val = (int)hex;
+            int val = hex;
             // '0'-'9' sit below 58 and map to 0-9; 'A'-'F' minus 55 give 10-15, so input must be
             // uppercase.
             return val - (val < 58 ? 48 : 55);

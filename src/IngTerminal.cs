@@ -146,7 +146,6 @@ namespace SelsaRo
         private void ExecuteRequest(Request request)
         {
             byte[] reqData = PrepareReqData(request);
-            byte[] respData = new byte[1];
 
             Logger.UpdateLog("TerminalRequest: " + Converters.ByteArrayToHexString(reqData));
             terminalSocket.Send(reqData);
@@ -169,10 +168,10 @@ namespace SelsaRo
             {
                 //since this is the ack we should remove this part frm the initial response and send response to main system in the next call
                 responseStream.RemoveRange(0, 3);
-                respData = responseStream.ToArray();
+                byte[] respData = responseStream.ToArray();
                 responseStream.Clear();
 
-                Logger.UpdateLog("PrintAck: " + Converters.ByteArrayToHexString(printAck.ToArray()));
+                Logger.UpdateLog("PrintAck: " + Converters.ByteArrayToHexString(printAck));
                 //sending receipt ack to terminal to continue transaction
                 terminalSocket.Send(printAck);
                 // Reuses the reader task still looping from the first read, since it only exits
@@ -283,7 +282,6 @@ namespace SelsaRo
             response.status = Convert.ToInt32(initialReceiptResp);
             // A status code that ResponseCodes lacks has no message.
             response.statusMessage = Codes.ResponseCodes.GetValueOrDefault(initialReceiptResp);
-            byte[] slice = responseStream.GetRange(0, 1).ToArray();
             responseStream.RemoveRange(0, 1);
 
             byte[][] parts = Converters.Split(responseStream.ToArray(), separator[0], true);

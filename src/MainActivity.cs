@@ -181,7 +181,7 @@ namespace SelsaRo
             base.OnActivityResult(requestCode, resultCode, data);
             // Only a successful result is read. Extras are read from data, which is expected to be
             // set when the result is Ok.
-            if ((int)resultCode == (int)Result.Ok)
+            if (resultCode == Result.Ok)
             {
                 try
                 {

@@ -115,7 +115,7 @@ namespace SelsaRo
                     {
                         UsbInterface usbInterface = usbDevice.GetInterface(i);
 
-                        bool claimed = connection.ClaimInterface(usbInterface, true);
+                        connection.ClaimInterface(usbInterface, true);
 
                         for (int j = 0; j < usbInterface.EndpointCount; j++)
                         {
@@ -134,7 +134,6 @@ namespace SelsaRo
                                     {
                                         dataSize = bitToSend - sentBit;
                                     }
-                                    byte[] dataToSend = new byte[dataSize];
                                     int bytesTransfered = connection.BulkTransfer(usbEndpoint, printData, sentBit, dataSize, 3000);
                                     // A zero or failed transfer ends the print; retrying the same
                                     // chunk could go on for ever.

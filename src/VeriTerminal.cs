@@ -122,7 +122,6 @@ namespace SelsaRo
             try
             {
                 byte[] reqData = PrepareReqData(request);
-                byte[] respData = new byte[1];
 
                 Logger.UpdateLog("TerminalRequest: " + Converters.ByteArrayToHexString(reqData));
                 terminalSocket.Send(reqData);
