@@ -123,23 +123,23 @@ namespace SelsaRo
 
                             if (usbEndpoint.Direction == UsbAddressing.Out)
                             {
-                                var bitToSend = printData.Length;
-                                var sentBit = 0;
+                                var bytesToSend = printData.Length;
+                                var bytesSent = 0;
                                 // Sends chunks of at most 8192 bytes with a 3-second timeout each;
                                 // e.g. 20000 bytes go as 8192, 8192 and 3616.
-                                while (sentBit < bitToSend)
+                                while (bytesSent < bytesToSend)
                                 {
                                     var dataSize = 8192;
-                                    if ((bitToSend - sentBit) < 8192)
+                                    if ((bytesToSend - bytesSent) < 8192)
                                     {
-                                        dataSize = bitToSend - sentBit;
+                                        dataSize = bytesToSend - bytesSent;
                                     }
-                                    int bytesTransfered = connection.BulkTransfer(usbEndpoint, printData, sentBit, dataSize, 3000);
+                                    int bytesTransfered = connection.BulkTransfer(usbEndpoint, printData, bytesSent, dataSize, 3000);
                                     // A zero or failed transfer ends the print; retrying the same
                                     // chunk could go on for ever.
                                     if (bytesTransfered > 0)
                                     {
-                                        sentBit += bytesTransfered;
+                                        bytesSent += bytesTransfered;
                                     }
                                     else
                                     {
