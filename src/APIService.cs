@@ -72,7 +72,7 @@ StartCommandFlags flags, int startId)
                     .SetOngoing(true)
                     .SetChannelId("SelsaRo")
                     .Build();
-                if ((int)Build.VERSION.SdkInt >= 34)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.UpsideDownCake)
                 {
                     StartForeground(935, notification, Android.Content.PM.ForegroundService.TypeConnectedDevice);
                 }
