@@ -27,6 +27,7 @@ namespace SelsaRo
         private bool readResponse = false;
         private List<byte> responseStream = new List<byte>();
         private System.Timers.Timer responseProcessTimer = new System.Timers.Timer();
+        private Task responseReader;
         private bool heartbeatReceived;
         private int timeOutCounter = 0;
         private int paymentWaitSeconds = 120; //GOP_PWSec
@@ -69,7 +70,10 @@ namespace SelsaRo
             }
             finally
             {
+                // The reader of this exchange ends with its socket, before another exchange starts.
+                readResponse = false;
                 Disconnect();
+                responseReader?.Wait();
             }
             return response;
         }
@@ -150,7 +154,7 @@ namespace SelsaRo
             Logger.UpdateLog("TerminalRequest: " + Converters.ByteArrayToHexString(reqData));
             terminalSocket.Send(reqData);
             readResponse = true;
-            Task.Factory.StartNew(() =>
+            responseReader = Task.Factory.StartNew(() =>
             {
                 ReadResponse();
             });
@@ -172,11 +176,12 @@ namespace SelsaRo
                 responseStream.Clear();
 
                 Logger.UpdateLog("PrintAck: " + Converters.ByteArrayToHexString(printAck));
+                // Reuses the reader task still looping from the first read, since it only exits
+                // once readResponse goes false, so the flag is set before the terminal can answer;
+                // the timer ends the wait if no answer comes.
+                readResponse = true;
                 //sending receipt ack to terminal to continue transaction
                 terminalSocket.Send(printAck);
-                // Reuses the reader task still looping from the first read, since it only exits
-                // once readResponse goes false; the timer ends the wait if no answer comes.
-                readResponse = true;
                 responseProcessTimer.Start();
                 while (readResponse)
                 {
